@@ -1,0 +1,20 @@
+using System;
+using System.Reflection;
+using System.Windows.Forms;
+
+/// <summary>
+/// Reaches the installer's private form and its members by reflection, as the tests need them.
+/// </summary>
+static class Setup {
+    public static readonly Type Form = Assembly.Load("NirmanSetup").GetType("NirmanWindowsSetup", true);
+    public static readonly string Exe = Form.Assembly.Location;
+    public static Form Create() { return (Form)Activator.CreateInstance(Form, true); }
+    public static object Get(object form, string name) { return Form.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(form); }
+    public static void Set(object form, string name, object value) { Form.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).SetValue(form, value); }
+    /// <summary>
+    /// Calls a private method and returns the message of what it threw, or null when it returned.
+    /// </summary>
+    public static string Call(object form, string name, params object[] args) {
+        try { Form.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(form, args); return null; } catch (TargetInvocationException ex) { return ex.InnerException.Message; }
+    }
+}
