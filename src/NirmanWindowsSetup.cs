@@ -417,7 +417,7 @@ class NirmanWindowsSetup : Form {
     static void CreateShortcut(string path, string target) {
         // Late-binds the WScript.Shell COM object through dynamic, so there is no compile-time
         // reference to it.
-        Type t = Type.GetTypeFromProgID("WScript.Shell"); dynamic sh = Activator.CreateInstance(t); dynamic sc = sh.CreateShortcut(path);
+        dynamic sh = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell"); dynamic sc = sh.CreateShortcut(path);
         // The working directory is the exe's own folder. Save writes the .lnk and overwrites any
         // existing one at that path.
         sc.TargetPath = target; sc.WorkingDirectory = Path.GetDirectoryName(target); sc.Description = "NIRMAN v1.0 Engineering Estimation Software - DorteVan"; sc.Save();

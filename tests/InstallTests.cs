@@ -1,0 +1,61 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+/// <summary>
+/// Installs for real, into a temporary current folder, the machine-wide Shared folder and the
+/// registry, so these tests stay in one class and never run at once.
+/// </summary>
+public class InstallTests : IDisposable {
+    const string Key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\NIRMAN_v1_0";
+    readonly string cwd = Environment.CurrentDirectory, folder = Path.Combine(Path.GetTempPath(), "NIRMAN_Test_" + Guid.NewGuid().ToString("N"));
+
+    public InstallTests() { Directory.CreateDirectory(folder); Environment.CurrentDirectory = folder; }
+    public void Dispose() { Environment.CurrentDirectory = cwd; Directory.Delete(folder, true); }
+
+    /// <summary>
+    /// Presses Next, Next and Install as the wizard joins them, with the default folder and Launch
+    /// unticked, and returns the form.
+    /// </summary>
+    static Form Install() {
+        var form = Setup.Create(); ((CheckBox)Setup.Get(form, "launch")).Checked = false;
+        for (int i = 0; i < 3; i++) Setup.Call(form, "NextClick", null, EventArgs.Empty);
+        Assert.Equal(4, Setup.Get(form, "step"));
+        return form;
+    }
+
+    [Fact]
+    public void InstallPlacesEveryPartAndRegistersTheUninstaller() {
+        var form = Install();
+        string root = Path.Combine(folder, "NIRMAN", "v1.0"), exe = Path.Combine(root, "Application", "NIRMAN.exe"), shared = (string)Setup.Get(form, "shared");
+        Assert.Equal(root, Setup.Get(form, "root"));
+        Assert.True(File.Exists(exe)); Assert.True(File.Exists(Path.Combine(root, "Application", "_internal", "fonts", "bold.txt")));
+        Assert.True(File.Exists(Path.Combine(shared, "data", "rates.csv"))); Assert.True(File.Exists(Path.Combine(shared, "fonts", "bold.txt")));
+        Assert.Equal(exe, File.ReadAllLines(Path.Combine(folder, "NIRMAN v1.0", "NIRMAN.lnk"))[0]); Assert.Equal(exe, File.ReadAllLines(Path.Combine(folder, "NIRMAN v1.0.lnk"))[0]);
+        Assert.Equal(File.ReadAllBytes(Setup.Exe), File.ReadAllBytes(Path.Combine(root, "NIRMAN_Uninstaller.exe")));
+        using (var k = Registry.LocalMachine.OpenSubKey(Key)) {
+            Assert.Equal(root, k.GetValue("InstallLocation")); Assert.Equal("\"" + Path.Combine(root, "NIRMAN_Uninstaller.exe") + "\" --uninstall", k.GetValue("UninstallString"));
+        }
+    }
+
+    [Fact]
+    public void SecondInstallReplacesTheApplicationFolderAndLeavesNoStaging() {
+        Install();
+        string root = Path.Combine(folder, "NIRMAN", "v1.0");
+        File.WriteAllText(Path.Combine(root, "Application", "old.txt"), "old");
+        Install();
+        Assert.Equal(new[] { Path.Combine(root, "Application") }, Directory.GetDirectories(root));
+        Assert.False(File.Exists(Path.Combine(root, "Application", "old.txt")));
+    }
+
+    [Fact]
+    public void WaitPidWaitsForTheProcessThenInstalls() {
+        using (var child = Process.Start("sleep", "3")) {
+            Setup.Set(null, "waitForPid", child.Id);
+            try { Install(); Assert.True(child.HasExited); } finally { Setup.Set(null, "waitForPid", 0); }
+        }
+    }
+}
