@@ -58,4 +58,25 @@ public class InstallTests : IDisposable {
             try { Install(); Assert.True(child.HasExited); } finally { Setup.Set(null, "waitForPid", 0); }
         }
     }
+
+    /// <summary>
+    /// Runs the installed uninstaller as the uninstall key does, in its own process so that cmd.exe
+    /// deletes that copy, and answers each of its boxes with Enter, which is Yes, then OK.
+    /// </summary>
+    [Fact]
+    public void UninstallerRemovesTheInstallAndItsOwnCopy() {
+        var form = Install();
+        string root = Path.Combine(folder, "NIRMAN", "v1.0"), self = Path.Combine(root, "NIRMAN_Uninstaller.exe"), shared = (string)Setup.Get(form, "shared");
+        using (var p = Process.Start(new ProcessStartInfo(self, "--uninstall") { UseShellExecute = false, WorkingDirectory = folder })) {
+            for (int i = 0; i < 120 && !p.HasExited; i++) {
+                using (var search = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"^Uninstall NIRMAN$\"") { UseShellExecute = false, RedirectStandardOutput = true })) { if (search.StandardOutput.ReadToEnd().Trim().Length > 0) Process.Start("xdotool", "key Return").WaitForExit(); search.WaitForExit(); }
+                System.Threading.Thread.Sleep(500);
+            }
+            Assert.True(p.HasExited);
+        }
+        Assert.False(Directory.Exists(root)); Assert.False(Directory.Exists(shared)); Assert.False(File.Exists(Path.Combine(folder, "NIRMAN v1.0.lnk")));
+        using (var k = Registry.LocalMachine.OpenSubKey(Key)) Assert.Null(k);
+        for (int i = 0; i < 20 && File.Exists(self); i++) System.Threading.Thread.Sleep(500);
+        Assert.False(File.Exists(self));
+    }
 }
