@@ -59,6 +59,13 @@ public class InstallTests : IDisposable {
         }
     }
 
+    [Fact]
+    public void FinishLaunchesTheInstalledNirman() {
+        var form = Install(); ((CheckBox)Setup.Get(form, "launch")).Checked = true;
+        Setup.Call(form, "NextClick", null, EventArgs.Empty);
+        using (var kill = Process.Start("pkill", "-f " + Path.Combine(folder, "NIRMAN", "v1.0", "Application", "NIRMAN.exe"))) { kill.WaitForExit(); Assert.Equal(0, kill.ExitCode); }
+    }
+
     /// <summary>
     /// Runs the installed uninstaller as the uninstall key does, in its own process so that cmd.exe
     /// deletes that copy, and answers each of its boxes with Enter, which is Yes, then OK.

@@ -2,6 +2,9 @@ using System;
 using System.Reflection;
 using System.Windows.Forms;
 
+// Mono's WinForms keeps one display connection for the process, so forms are made on one thread at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Reaches the installer's private form and its members by reflection, as the tests need them.
 /// </summary>
