@@ -11,13 +11,14 @@ using System.Windows.Forms;
 static class Setup {
     public static readonly Type Form = Assembly.Load("NirmanSetup").GetType("NirmanWindowsSetup", true);
     public static readonly string Exe = Form.Assembly.Location;
+    const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     public static Form Create() { return (Form)Activator.CreateInstance(Form, true); }
-    public static object Get(object form, string name) { return Form.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(form); }
-    public static void Set(object form, string name, object value) { Form.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).SetValue(form, value); }
+    public static object Get(object form, string name) { return Form.GetField(name, Private).GetValue(form); }
+    public static void Set(object form, string name, object value) { Form.GetField(name, Private).SetValue(form, value); }
     /// <summary>
     /// Calls a private method and returns the message of what it threw, or null when it returned.
     /// </summary>
     public static string Call(object form, string name, params object[] args) {
-        try { Form.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(form, args); return null; } catch (TargetInvocationException ex) { return ex.InnerException.Message; }
+        try { Form.GetMethod(name, Private).Invoke(form, args); return null; } catch (TargetInvocationException ex) { return ex.InnerException.Message; }
     }
 }
