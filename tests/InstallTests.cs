@@ -12,8 +12,12 @@ using Xunit;
 public class InstallTests : IDisposable {
     const string Key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\NIRMAN_v1_0";
     readonly string cwd = Environment.CurrentDirectory, folder = Path.Combine(Path.GetTempPath(), "NIRMAN_Test_" + Guid.NewGuid().ToString("N"));
+    /// <summary>
+    /// The default install folder, NIRMAN/v1.0, under the temporary current folder.
+    /// </summary>
+    readonly string root;
 
-    public InstallTests() { Directory.CreateDirectory(folder); Environment.CurrentDirectory = folder; }
+    public InstallTests() { Directory.CreateDirectory(folder); Environment.CurrentDirectory = folder; root = Path.Combine(folder, "NIRMAN", "v1.0"); }
     public void Dispose() { Environment.CurrentDirectory = cwd; Directory.Delete(folder, true); }
 
     /// <summary>
@@ -30,7 +34,7 @@ public class InstallTests : IDisposable {
     [Fact]
     public void InstallPlacesEveryPartAndRegistersTheUninstaller() {
         var form = Install();
-        string root = Path.Combine(folder, "NIRMAN", "v1.0"), exe = Path.Combine(root, "Application", "NIRMAN.exe"), shared = (string)Setup.Get(form, "shared");
+        string exe = Path.Combine(root, "Application", "NIRMAN.exe"), shared = (string)Setup.Get(form, "shared");
         Assert.Equal(root, Setup.Get(form, "root"));
         Assert.True(File.Exists(exe)); Assert.True(File.Exists(Path.Combine(root, "Application", "_internal", "fonts", "bold.txt")));
         Assert.True(File.Exists(Path.Combine(shared, "data", "rates.csv"))); Assert.True(File.Exists(Path.Combine(shared, "fonts", "bold.txt")));
@@ -44,7 +48,6 @@ public class InstallTests : IDisposable {
     [Fact]
     public void SecondInstallReplacesTheApplicationFolderAndLeavesNoStaging() {
         Install();
-        string root = Path.Combine(folder, "NIRMAN", "v1.0");
         File.WriteAllText(Path.Combine(root, "Application", "old.txt"), "old");
         Install();
         Assert.Equal(new[] { Path.Combine(root, "Application") }, Directory.GetDirectories(root));
@@ -63,7 +66,7 @@ public class InstallTests : IDisposable {
     public void FinishLaunchesTheInstalledNirman() {
         var form = Install(); ((CheckBox)Setup.Get(form, "launch")).Checked = true;
         Setup.Call(form, "NextClick", null, EventArgs.Empty);
-        using (var kill = Process.Start("pkill", "-f " + Path.Combine(folder, "NIRMAN", "v1.0", "Application", "NIRMAN.exe"))) { kill.WaitForExit(); Assert.Equal(0, kill.ExitCode); }
+        using (var kill = Process.Start("pkill", "-f " + Path.Combine(root, "Application", "NIRMAN.exe"))) { kill.WaitForExit(); Assert.Equal(0, kill.ExitCode); }
     }
 
     /// <summary>
@@ -73,7 +76,7 @@ public class InstallTests : IDisposable {
     [Fact]
     public void UninstallerRemovesTheInstallAndItsOwnCopy() {
         var form = Install();
-        string root = Path.Combine(folder, "NIRMAN", "v1.0"), self = Path.Combine(root, "NIRMAN_Uninstaller.exe"), shared = (string)Setup.Get(form, "shared");
+        string self = Path.Combine(root, "NIRMAN_Uninstaller.exe"), shared = (string)Setup.Get(form, "shared");
         using (var p = Process.Start(new ProcessStartInfo(self, "--uninstall") { UseShellExecute = false, WorkingDirectory = folder })) {
             for (int i = 0; i < 120 && !p.HasExited; i++) {
                 using (var search = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"^Uninstall NIRMAN$\"") { UseShellExecute = false, RedirectStandardOutput = true })) { if (search.StandardOutput.ReadToEnd().Trim().Length > 0) Process.Start("xdotool", "key Return").WaitForExit(); search.WaitForExit(); }
