@@ -116,7 +116,7 @@ class NirmanWindowsSetup : Form {
             if (string.IsNullOrWhiteSpace(destination.Text)) { MessageBox.Show("Choose an installation folder."); return; }
             // GetFullPath turns relative text into an absolute path before it becomes root and
             // feeds app and every later stage.
-            root = Path.GetFullPath(destination.Text); ShowStep(2); return;
+            try { root = Path.GetFullPath(destination.Text); } catch (Exception ex) { MessageBox.Show("Choose a valid installation folder: " + ex.Message); return; } ShowStep(2); return;
         }
         if (step == 2) { InstallNow(); return; }
         // A failed launch is ignored, and the wizard closes either way.
@@ -440,8 +440,10 @@ class NirmanWindowsSetup : Form {
         // prompt ends silently.
         if (!IsAdmin()) { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(System.Reflection.Assembly.GetExecutingAssembly().Location, "--uninstall") { Verb = "runas", UseShellExecute = true }); } catch { } return; }
         if (MessageBox.Show("Remove NIRMAN v1.0 and its shared application resources?\r\n\r\nSaved projects in C:\\NIRMAN Projects and user data will be preserved.", "Uninstall NIRMAN", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-        // Paths are rebuilt from the same fixed defaults the form fields start with.
+        // Paths are rebuilt from the same fixed defaults the form fields start with, except root,
+        // which is the InstallLocation that RegisterUninstall wrote when the key holds one.
         string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "NIRMAN", "v1.0");
+        using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\NIRMAN_v1_0")) if (k != null && k.GetValue("InstallLocation") is string location && location.Length > 0) root = location;
         string shared = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NIRMAN", "Shared");
         string programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), Product);
         string desktop = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);

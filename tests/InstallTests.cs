@@ -21,12 +21,12 @@ public class InstallTests : IDisposable {
     public void Dispose() { Environment.CurrentDirectory = cwd; Directory.Delete(folder, true); }
 
     /// <summary>
-    /// Presses Next, Next and Install as the wizard joins them, with the default folder and Launch
-    /// unticked, and returns the form.
+    /// Presses Next, Next and Install as the wizard joins them, with the default folder, or the one
+    /// typed on page 1 when chosen is given, and Launch unticked, and returns the form.
     /// </summary>
-    static Form Install() {
+    static Form Install(string chosen = null) {
         var form = Setup.Create(); ((CheckBox)Setup.Get(form, "launch")).Checked = false;
-        for (int i = 0; i < 3; i++) Setup.Call(form, "NextClick", null, EventArgs.Empty);
+        for (int i = 0; i < 3; i++) { if (i == 1 && chosen != null) ((TextBox)Setup.Get(form, "destination")).Text = chosen; Setup.Call(form, "NextClick", null, EventArgs.Empty); }
         Assert.Equal(4, Setup.Get(form, "step"));
         return form;
     }
@@ -73,10 +73,12 @@ public class InstallTests : IDisposable {
     /// Runs the installed uninstaller as the uninstall key does, in its own process so that cmd.exe
     /// deletes that copy, and answers each of its boxes with Enter, which is Yes, then OK.
     /// </summary>
-    [Fact]
-    public void UninstallerRemovesTheInstallAndItsOwnCopy() {
-        var form = Install();
-        string self = Path.Combine(root, "NIRMAN_Uninstaller.exe"), shared = (string)Setup.Get(form, "shared");
+    [Theory]
+    [InlineData(null)]
+    [InlineData("Chosen")]
+    public void UninstallerRemovesTheInstallAndItsOwnCopy(string chosen) {
+        var form = Install(chosen);
+        string root = (string)Setup.Get(form, "root"), self = Path.Combine(root, "NIRMAN_Uninstaller.exe"), shared = (string)Setup.Get(form, "shared");
         using (var p = Process.Start(new ProcessStartInfo(self, "--uninstall") { UseShellExecute = false, WorkingDirectory = folder })) {
             for (int i = 0; i < 120 && !p.HasExited; i++) {
                 using (var search = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"^Uninstall NIRMAN$\"") { UseShellExecute = false, RedirectStandardOutput = true })) { if (search.StandardOutput.ReadToEnd().Trim().Length > 0) Process.Start("xdotool", "key Return").WaitForExit(); search.WaitForExit(); }
