@@ -21,12 +21,13 @@ public class InstallTests : IDisposable {
     public void Dispose() { Environment.CurrentDirectory = cwd; Directory.Delete(folder, true); }
 
     /// <summary>
-    /// Presses Next, Next and Install as the wizard joins them, with the default folder, or the one
-    /// typed on page 1 when chosen is given, and Launch unticked, and returns the form.
+    /// Presses Next, Next and Install as the wizard joins them, with the default folder, or chosen in
+    /// the folder box when it is given, and Launch unticked, and returns the form.
     /// </summary>
     static Form Install(string chosen = null) {
         var form = Setup.Create(); ((CheckBox)Setup.Get(form, "launch")).Checked = false;
-        for (int i = 0; i < 3; i++) { if (i == 1 && chosen != null) ((TextBox)Setup.Get(form, "destination")).Text = chosen; Setup.Call(form, "NextClick", null, EventArgs.Empty); }
+        if (chosen != null) ((TextBox)Setup.Get(form, "destination")).Text = chosen;
+        for (int i = 0; i < 3; i++) Setup.Call(form, "NextClick", null, EventArgs.Empty);
         Assert.Equal(4, Setup.Get(form, "step"));
         return form;
     }
