@@ -382,7 +382,7 @@ class NirmanWindowsSetup : Form {
     static void CopyTree(string from, string to) {
         Directory.CreateDirectory(to);
         foreach (string f in Directory.GetFiles(from)) { CopyFileWithRetry(f, Path.Combine(to, Path.GetFileName(f))); }
-        foreach (string the in Directory.GetDirectories(from)) CopyTree(the, Path.Combine(to, Path.GetFileName(the)));
+        foreach (string dir in Directory.GetDirectories(from)) CopyTree(dir, Path.Combine(to, Path.GetFileName(dir)));
     }
     /// <summary>
     /// Copies into a folder that may already hold files, overwriting same-named ones and leaving
@@ -391,7 +391,7 @@ class NirmanWindowsSetup : Form {
     static void MergeTree(string from, string to) {
         Directory.CreateDirectory(to);
         foreach (string f in Directory.GetFiles(from)) CopyFileWithRetry(f, Path.Combine(to, Path.GetFileName(f)));
-        foreach (string the in Directory.GetDirectories(from)) MergeTree(the, Path.Combine(to, Path.GetFileName(the)));
+        foreach (string dir in Directory.GetDirectories(from)) MergeTree(dir, Path.Combine(to, Path.GetFileName(dir)));
     }
 
     /// <summary>
