@@ -347,7 +347,7 @@ class NirmanWindowsSetup : Form {
     void VerifyPayload() {
         string manifest = Path.Combine(temp, "SHA256SUMS.txt");
         if (!File.Exists(manifest)) throw new Exception("The package checksum list is missing.");
-        int checked_ = 0;
+        int verified = 0;
         foreach (string line in File.ReadAllLines(manifest)) { if (string.IsNullOrWhiteSpace(line)) continue;
             // Only the first double space is searched for, and it must sit right after the digest.
             // A path containing two spaces still parses, because its spaces come after position
@@ -365,11 +365,11 @@ class NirmanWindowsSetup : Form {
             // matches.
             string actual; using (System.Security.Cryptography.SHA256 h = System.Security.Cryptography.SHA256.Create()) using (FileStream f = File.OpenRead(file)) actual = BitConverter.ToString(h.ComputeHash(f)).Replace("-", "").ToLowerInvariant();
             if (actual != line.Substring(0, 64).ToLowerInvariant()) throw new Exception("An installation file failed its SHA-256 check: " + rel);
-            checked_++;
+            verified++;
         }
         // At least 10 lines must verify, so an empty or truncated list fails even if every line it
         // holds matched.
-        if (checked_ < 10) throw new Exception("The installation package is incomplete.");
+        if (verified < 10) throw new Exception("The installation package is incomplete.");
         string app = Path.Combine(temp, "NIRMAN");
         // This local app points at the extracted folder, not the install property. The executable
         // and integrity file must both be present.
