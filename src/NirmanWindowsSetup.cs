@@ -257,7 +257,7 @@ class NirmanWindowsSetup : Form {
             stage = "Preparing the new application files";
             // The parent of app is root; creating it lets the staging and backup siblings be made
             // beside app.
-            string appDir = Path.GetDirectoryName(app); Directory.CreateDirectory(appDir);
+            Directory.CreateDirectory(Path.GetDirectoryName(app));
             // The staging folder is a sibling of app, so the later Directory.Move stays on one
             // volume, as Directory.Move requires.
             string staging = app + "_new_" + Guid.NewGuid().ToString("N");
@@ -354,7 +354,7 @@ class NirmanWindowsSetup : Form {
             // 64.
             int p = line.IndexOf("  ", StringComparison.Ordinal); if (p != 64) throw new Exception("The package checksum list is invalid.");
             string rel = line.Substring(p + 2).Replace('/', Path.DirectorySeparatorChar);
-            string slash = rel.Replace('\\', '/'); string[] parts = slash.Split('/');
+            string[] parts = rel.Replace('\\', '/').Split('/');
             // Rejects rooted paths, any drive colon, and empty, "." or ".." segments. For example,
             // a/../b or a//b fails before any file outside temp is opened.
             if (Path.IsPathRooted(rel) || rel.IndexOf(':') >= 0 || Array.Exists(parts, delegate(string x) { return x == ".." || x == "." || x.Length == 0; })) throw new Exception("Unsafe path in package checksum list.");
